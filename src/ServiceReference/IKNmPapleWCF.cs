@@ -19,6 +19,7 @@ namespace KNmPapleBD.ServiceReference {
         object AS_DataRequest(string ProviderName, object[] Data);
         
         [System.ServiceModel.OperationContractAttribute(Action="http://kactus/IKNmPapleWCF/AS_GetProviderNames", ReplyAction="http://kactus/IKNmPapleWCF/AS_GetProviderNamesResponse")]
+        [System.ServiceModel.ServiceKnownTypeAttribute(typeof(object[]))]
         object AS_GetProviderNames();
         
         [System.ServiceModel.OperationContractAttribute(Action="http://kactus/IKNmPapleWCF/AS_GetParams", ReplyAction="http://kactus/IKNmPapleWCF/AS_GetParamsResponse")]
