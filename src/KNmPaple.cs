@@ -46,25 +46,27 @@ namespace KNmPapleBD
         /// <summary>
         /// Rebuilds the channel and logs in again with the stored data. A ProgramLogin result of 1
         /// counts as a failed login and is raised with the server's error text. ProgramLogin
-        /// returns 0 on its own communication or timeout failure, so that case does not throw here.
+        /// returns 0 on its own communication or timeout failure, which is raised with its text too.
         /// </summary>
         private void InicializaServer()
         {
             // Set_Appserver must run before ProgramLogin, because the login has to go over the new
             // channel and not the broken one.
             Set_Appserver(g_valueA, g_valueB);
-            if (ProgramLogin(g_data_in, out g_data_out, out g_Txterror) == 1)
+            var resultado = ProgramLogin(g_data_in, out g_data_out, out g_Txterror);
+            if (resultado == 1 || resultado == 0)
                 throw new COMException(g_Txterror);
         }
 
         /// <summary>
-        /// Replaces com without closing the old channel, and stores the arguments for later
+        /// Aborts the old channel, if any, replaces com, and stores the arguments for later
         /// reconnects.
         /// </summary>
         public void Set_Appserver(string valueA, string valueB)
         {
             g_valueA = valueA;
             g_valueB = valueB;
+            if (com != null) ((IClientChannel) com).Abort();
             var binding = new ServiceWrapper<IKNmPapleWCF>(valueA, valueB);
             com = binding.Channel;
         }
@@ -78,9 +80,9 @@ namespace KNmPapleBD
         #region IAppServer Members
 
         /// <summary>
-        /// A communication or timeout failure leads to one reconnect, then a single retry outside
-        /// the try. If the retry fails, the exception reaches COM unwrapped. ApplyUpdates is
-        /// retried even when the first call may have reached the server.
+        /// A communication failure leads to one reconnect, then a single retry outside the try. If
+        /// the retry fails, the exception reaches COM unwrapped. A timeout reconnects but is not
+        /// retried, because the server may already have applied the delta.
         /// </summary>
         public object AS_ApplyUpdates(string ProviderName, object Delta, int MaxErrors, out int ErrorCount,
             ref object OwnerData)
@@ -102,11 +104,10 @@ namespace KNmPapleBD
                 var resultado = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
                 return resultado ?? DBNull.Value;
             }
-            catch (TimeoutException)
+            catch (TimeoutException timeouEx)
             {
                 InicializaServer();
-                var resultado = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-                return resultado ?? DBNull.Value;
+                throw new COMException(timeouEx.GetType().FullName + Message);
             }
             catch (Exception ex)
             {
@@ -550,9 +551,10 @@ namespace KNmPapleBD
         #region IKNmPaple Members
 
         /// <summary>
-        /// Like ApplyUpdates, this gets one reconnect and one retry, and errors from the retry are
-        /// not wrapped. The retry casts pDataIN again, because locals in the try block are not
-        /// visible in the catch.
+        /// Like ApplyUpdates, a communication failure gets one reconnect and one retry, and errors
+        /// from the retry are not wrapped; a timeout reconnects but is not retried, because the
+        /// server may already have run the statement. The retry casts pDataIN again, because
+        /// locals in the try block are not visible in the catch.
         /// </summary>
         public int EjecutarSQL(object pDataIN, out object pDataOUT, out string pStError)
         {
@@ -577,14 +579,10 @@ namespace KNmPapleBD
                 pDataOUT = result;
                 return value;
             }
-            catch (TimeoutException)
+            catch (TimeoutException timeouEx)
             {
                 InicializaServer();
-                var data = (object[]) pDataIN;
-                object[] result;
-                var value = com.EjecutarSQL(data, out result, out pStError);
-                pDataOUT = result;
-                return value;
+                throw new COMException(timeouEx.GetType().FullName + "  " + Message);
             }
             catch (Exception ex)
             {

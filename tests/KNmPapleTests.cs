@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -13,8 +14,22 @@ namespace KNmPapleBD.Tests
     public class Servidor : IDisposable
     {
         public readonly int Puerto;
+        /// <summary>Held to the end: under Mono, a session that the collector drops can stall the stand-in.</summary>
+        private readonly List<KNmPaple> conectados = new List<KNmPaple>();
         public ServiceHost Host;
-        private readonly StringWriter salida = new StringWriter();
+        private readonly Salida salida = new Salida();
+
+        /// <summary>What the stand-in prints; AlRecibir runs on each line, inside the call.</summary>
+        private class Salida : StringWriter
+        {
+            public Action<string> AlRecibir = linea => { };
+
+            public override void WriteLine(string linea)
+            {
+                base.WriteLine(linea);
+                AlRecibir(linea);
+            }
+        }
 
         public Servidor()
         {
@@ -33,6 +48,17 @@ namespace KNmPapleBD.Tests
             Host = KNmPapleWCF.Program.Abrir(Puerto);
         }
 
+        /// <summary>Drops the session once the stand-in has run the operation, before it replies.</summary>
+        public void CortarTrasRecibir(string operacion)
+        {
+            salida.AlRecibir = linea =>
+            {
+                if (!linea.StartsWith(operacion + "(")) return;
+                salida.AlRecibir = otra => { };
+                OperationContext.Current.Channel.Abort();
+            };
+        }
+
         /// <summary>What the stand-in printed since the mark, which Marca returns.</summary>
         public string Desde(int marca)
         {
@@ -47,6 +73,7 @@ namespace KNmPapleBD.Tests
         public KNmPaple Conectar(string usuario = "usuario", string clave = "clave")
         {
             var paple = new KNmPaple();
+            conectados.Add(paple);
             paple.Set_Appserver("localhost:" + Puerto, "KNmPapleWCF");
             object datos;
             string error;
@@ -83,6 +110,7 @@ namespace KNmPapleBD.Tests
 
             Assert.Equal(1, paple.ProgramLogin(new object[] {"usuario", ""}, out datos, out error));
             Assert.Equal("Usuario o clave vacíos", error);
+            paple.Dispose();
         }
 
         [Fact]
@@ -282,6 +310,26 @@ namespace KNmPapleBD.Tests
             ex = Assert.Throws<COMException>(() => generic.Generic(new object[] {1}, out datos));
             Assert.EndsWith("El tiempo de inactividad ha sido superado, por favor ingrese nuevamente", ex.Message);
             Assert.Equal("", servidor.Desde(marca));
+        }
+
+        [Fact]
+        public void LostReply_ApplyUpdatesAndEjecutarSQL_AreNotSentAgain()
+        {
+            var paple = servidor.Conectar();
+            object datos, duenio = null;
+            string error;
+            int errores;
+
+            servidor.CortarTrasRecibir("AS_ApplyUpdates");
+            var marca = servidor.Marca();
+            Assert.Throws<COMException>(() =>
+                paple.AS_ApplyUpdates("clientes", new object[] {1}, 0, out errores, ref duenio));
+            Assert.Single(servidor.Desde(marca).Split('\n'), linea => linea.StartsWith("AS_ApplyUpdates("));
+
+            servidor.CortarTrasRecibir("EjecutarSQL");
+            marca = servidor.Marca();
+            Assert.Throws<COMException>(() => paple.EjecutarSQL(new object[] {"update"}, out datos, out error));
+            Assert.Single(servidor.Desde(marca).Split('\n'), linea => linea.StartsWith("EjecutarSQL("));
         }
     }
 }

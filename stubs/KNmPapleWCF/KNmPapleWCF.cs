@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.ServiceModel;
+using System.ServiceModel.Description;
 using System.Threading;
 using KactusDiscovery;
 using KNmPapleBD.ServiceReference;
@@ -22,6 +23,9 @@ namespace KNmPapleWCF
         {
             var direccion = "net.tcp://localhost:" + puerto + "/KNmPapleWCF";
             var host = new ServiceHost(typeof(Servicio));
+            // Mono admits only 10 open sessions by default; an application server serves many callers.
+            host.Description.Behaviors.Add(new ServiceThrottlingBehavior
+                {MaxConcurrentSessions = 100, MaxConcurrentCalls = 100});
             KnownTypesBehavior.Apply(host.AddServiceEndpoint(typeof(IKNmPapleWCF),
                 new NetTcpBinding(SecurityMode.None), direccion));
             host.Open();
