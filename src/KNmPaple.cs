@@ -67,8 +67,7 @@ namespace KNmPapleBD
             g_valueA = valueA;
             g_valueB = valueB;
             if (com != null) ((IClientChannel) com).Abort();
-            var binding = new ServiceWrapper<IKNmPapleWCF>(valueA, valueB);
-            com = binding.Channel;
+            com = new ServiceWrapper<IKNmPapleWCF>(valueA, valueB).Channel;
         }
 
         private void OnChannelFaulted(object sender, EventArgs e)
@@ -497,8 +496,7 @@ namespace KNmPapleBD
             try
             {
                 var data = (object[]) pDataIN;
-                var NroReferencia = com.GenerarRMT(data);
-                return NroReferencia;
+                return com.GenerarRMT(data);
             }
             catch (FaultException fex)
             {
